@@ -56,7 +56,7 @@ namespace BackEnd
         }
 
         /// <summary>The connector's class of that interface; the Impromed classes are internal.</summary>
-        private static T Create<T>(Assembly connector)
+        public static T Create<T>(Assembly connector)
         {
             var type = connector.GetTypes().First(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract);
             return (T)Activator.CreateInstance(type, nonPublic: true);
