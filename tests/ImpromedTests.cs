@@ -42,7 +42,7 @@ public class ImpromedTests
             ["Impromed:Username"] = "backend",
             ["Impromed:Password"] = "backend",
         };
-        var builder = new SqlConnectionStringBuilder { DataSource = settings["Impromed:Server"], InitialCatalog = "Impromed", UserID = "backend", Password = "backend" };
+        var builder = new SqlConnectionStringBuilder { DataSource = settings["Impromed:Server"], InitialCatalog = settings["Impromed:Database"], UserID = settings["Impromed:Username"], Password = settings["Impromed:Password"] };
         using (var conn = new SqlConnection(builder.ConnectionString))
         {
             conn.Open();
