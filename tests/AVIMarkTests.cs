@@ -56,6 +56,12 @@ public class AVIMarkTests
         Assert.Equal(("1", "Ann", "Smith", "5551234567", "5552223333", "5554445555", "5556667777", ""),
             (clients[0].ClientId, clients[0].FirstName, clients[0].LastName, clients[0].Phone, clients[0].WorkPhone, clients[0].FaxNo, clients[0].CellPhone, clients[0].SpouseCell));
         Assert.Equal(("2", "Bo", "Lee", "", "", "5558889999"), (clients[1].ClientId, clients[1].FirstName, clients[1].LastName, clients[1].Phone, clients[1].CellPhone, clients[1].SpouseCell));
+        // The sync lets go of both files, also when it fails midway.
+        File.Open(Path.Combine(folder, "Client.V2$"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        File.Open(Path.Combine(folder, "Phrase.V2$"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        File.Delete(Path.Combine(folder, "Phrase.V2$"));
+        Assert.Throws<FileNotFoundException>(() => Sync(folder, new ListLogger()).RunSync());
+        File.Open(Path.Combine(folder, "Client.V2$"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
     }
 
     [Fact]

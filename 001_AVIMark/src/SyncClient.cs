@@ -39,12 +39,10 @@ namespace AVIMark
 
             try
             {
-                FileStream clientfileStream = null;
-                FileStream phrasefileStream = null;
                 // FileShare.ReadWrite lets the open succeed while the program itself holds the
-                // files open for writing.
-                clientfileStream = new FileStream(Path.Combine(clientFolderLocation, "Client.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                phrasefileStream = new FileStream(Path.Combine(clientFolderLocation, "Phrase.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                // files open for writing; both are closed when the sync returns or throws.
+                using var clientfileStream = new FileStream(Path.Combine(clientFolderLocation, "Client.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using var phrasefileStream = new FileStream(Path.Combine(clientFolderLocation, "Phrase.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 var ClientSize = Marshal.SizeOf(typeof(Layouts.ClientV2));
                 // One buffer serves every phrase: a length byte is at most 255, so 500 bytes
                 // always suffice.
