@@ -85,5 +85,7 @@ public class ImpromedTests
         Assert.Equal(("Ann", "Lee", "(555) 123-4567", "(555) 222-3333", "(555) 333-4444", "(555) 444-5555", "(555) 777-8888", "(555) 666-7777", "(555) 555-5555"),
             (ann.FirstName, ann.LastName, ann.HomePhone, ann.CellPhone2, ann.WorkPhone, ann.CellPhone, ann.FaxNo, ann.USERDEF1, ann.USERDEF2));
         Assert.Equal("", clients[1].HomePhone);
+        // A periodic sync runs again on the same instance and gets each client once.
+        Assert.Equal(new[] { "1001", "1002" }, sync.RunSync().Select(c => c.ClientId).OrderBy(id => id));
     }
 }

@@ -17,6 +17,7 @@ namespace Impromed
         public List<PhoneClient> RunSync()
         {
             Console.WriteLine("Start: " + DateTime.Now.ToString());
+            clientlist = new List<PhoneClient>();
             GetClientData();
             Console.WriteLine("End: " + DateTime.Now.ToString());
             return clientlist;
