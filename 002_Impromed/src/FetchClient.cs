@@ -47,6 +47,7 @@ namespace Impromed
             }
             catch (Exception ex)
             {
+                Console.WriteLine(ex);
                 return CRM_SDK.CRMOpeningResult.default_client;
             }
         }
