@@ -45,8 +45,7 @@ namespace AVIMark
                     return CRMOpeningResult.MultipleCRMRunning;
                 }
 
-                IntPtr mainWindowHandle = IntPtr.Zero;
-                mainWindowHandle = aviProcess[0].MainWindowHandle;
+                IntPtr mainWindowHandle = aviProcess[0].MainWindowHandle;
                 // Looked up with "TCID" before the main-window check; this window, not the
                 // process's main window, is the one put in the foreground.
                 IntPtr TCIDHandle = Win32Common.FindWindow("TCID", null);
@@ -63,7 +62,7 @@ namespace AVIMark
                 t_Tick(client.ClientId, null);
                 return CRMOpeningResult.OpenedSuccess;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return CRMOpeningResult.FailedToOpenClient;
             }
@@ -75,12 +74,12 @@ namespace AVIMark
 
         private void GetUserNameFromCRM()
         {
-            IntPtr ZWINDOW = Win32Common.FindWindow("TCID", null);
+            IntPtr TCIDHandle = Win32Common.FindWindow("TCID", null);
             // Asks the TCID window for its text length, then fetches the text into a builder one
             // character larger to leave room for the terminating null.
-            IntPtr intPtr = Win32Common.SendMessage((uint)ZWINDOW, Win32Common.WM_GETTEXTLENGTH, 0, 0);
-            var builder = new StringBuilder((Int32)intPtr + 1);
-            Win32Common.SendMessage(ZWINDOW, (uint)Win32Common.WM_GETTEXT, builder.Capacity, builder);
+            IntPtr textLength = Win32Common.SendMessage(TCIDHandle, Win32Common.WM_GETTEXTLENGTH, 0, 0);
+            var builder = new StringBuilder((Int32)textLength + 1);
+            Win32Common.SendMessage(TCIDHandle, Win32Common.WM_GETTEXT, builder.Capacity, builder);
             // E.g. "Main - Front Desk" yields "Front Desk"; a second hyphen cuts the name short,
             // and text with no hyphen or an empty second part leaves userName as it was.
             var UserInfo = builder.ToString().Split('-');
@@ -105,8 +104,7 @@ namespace AVIMark
                 return CRMOpeningResult.MultipleCRMRunning;
             }
 
-            IntPtr mainWindowHandle = IntPtr.Zero;
-            mainWindowHandle = aviProcess[0].MainWindowHandle;
+            IntPtr mainWindowHandle = aviProcess[0].MainWindowHandle;
             IntPtr TCIDHandle = Win32Common.FindWindow("TCID", null);
 
             if (mainWindowHandle == IntPtr.Zero)
