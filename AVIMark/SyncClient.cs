@@ -15,7 +15,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using static System.Windows.Forms.LinkLabel;
 
 namespace AVIMark
 {
@@ -88,7 +87,7 @@ namespace AVIMark
                         FirstName = client.FirstName(),
                         LastName = client.LastName(),
                         Phone = client.AreaCode() + client.Phone().Replace("-", ""),
-                        WorkPhone = client.Work().Replace("-", "") ?? "",
+                        WorkPhone = client.Work().Replace("-", ""),
                         FaxNo = client.Fax().Replace("-", ""),
                         CellPhone = cell.Replace("-",""),
                         SpouseCell = SpouseCell.Replace("-",""),

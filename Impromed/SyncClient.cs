@@ -1,6 +1,5 @@
 using System.Data;
 using System.Data.SqlClient;
-using Action = System.Action;
 
 using FetchIT.Core;
 using FetchIT.Core.DatabaseModels;
@@ -113,7 +112,7 @@ namespace Impromed
                     });
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
