@@ -58,16 +58,16 @@ namespace AVIMark
             /// <summary>
             /// Last name: length at offset 50, text in bytes 51–75.
             /// </summary>
-            public byte Lastlength;
+            public byte LastLength;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25)]
             byte[] _LastName;
             public string LastName()
             {
-                if (Lastlength <= 0)
+                if (LastLength <= 0)
                 {
                     return string.Empty;
                 }
-                return Encoding.ASCII.GetString(_LastName, 0, Lastlength).Trim();
+                return Encoding.ASCII.GetString(_LastName, 0, LastLength).Trim();
             }
             public byte Address1Length;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25)]
